@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 static class Program
 {
-    const string AppUrl = "https://app.example/";
+    internal const string AppUrl = "https://app.example/";
 
     static Mutex _mutex;   // 进程内唯一实例锁：保持到进程退出（不能用 using，否则退出时被释放）
 

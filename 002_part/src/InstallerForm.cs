@@ -203,6 +203,24 @@ internal sealed class InstallerForm : Form {
     }
 
     /// <summary>
+    /// 卸载 Install 放下的一切。删不掉的文件（比如正在运行的卸载程序自己）留着，和 TryDelete 一样。
+    /// </summary>
+    internal static void Uninstall() {
+        foreach (string name in new string[] { "EvderexDesktop", "花色宝AI启动器" })
+            foreach (Process p in Process.GetProcessesByName(name)) { try { p.Kill(); p.WaitForExit(2000); } catch {} }
+        foreach (string ext in new string[] { "com.evderex.ps", "com.evderex.bridge" }) {
+            TryDelete(@"C:\Program Files\Common Files\Adobe\CEP\extensions\" + ext);
+            TryDelete(@"C:\Program Files (x86)\Common Files\Adobe\CEP\extensions\" + ext);
+        }
+        TryDelete(@"C:\Program Files\EvderexAI\Desktop");
+        try { File.Delete(Path.Combine(@"C:\Program Files\EvderexAI", "花色宝AI启动器.exe")); } catch {}
+        try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "PS插件花色宝AI桌面版.lnk")); } catch {}
+        TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu), "Programs", "花色宝AI"));
+        Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\EvderexAI Desktop", false);
+        using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true)) if (k != null) k.DeleteValue("EvderexAI", false);
+    }
+
+    /// <summary>
     /// Launch errors are ignored and the window closes either way.
     /// </summary>
     private void Finish() {
