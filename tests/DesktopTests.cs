@@ -182,6 +182,46 @@ public class DesktopTests : IDisposable
         Assert.True(Ui.Pump(() => shown > 0));
     }
 
+    [Fact]
+    public void SettingsDialogListsPhotoshopSavesChoiceStartsItAndLogsOut()
+    {
+        string old = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Ui.TempDir();
+        string ps = Path.Combine("Adobe", "Adobe Photoshop 2099");
+        Directory.CreateDirectory(ps);
+        File.WriteAllText(Path.Combine(ps, "Photoshop.exe"), "#!/bin/sh\ntouch \"$(dirname \"$0\")/ran.txt\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(ps, "Photoshop.exe") + "\"").WaitForExit();
+        Exception failure = null;
+        string listed = null;
+        // 对话框是模态的：在它的消息循环里操作它。
+        _main.BeginInvoke((Action)delegate
+        {
+            Form dialog = Application.OpenForms.OfType<SettingsForm>().Single();
+            try
+            {
+                Assert.True(dialog.TopMost);
+                ComboBox combo = Ui.All(dialog).OfType<ComboBox>().Single();
+                combo.SelectedIndex = 1;
+                listed = combo.Text;
+                Ui.All(dialog).OfType<Button>().Single(b => b.Text == "启动所选版本").PerformClick();
+                Ui.All(dialog).OfType<CheckBox>().Single(c => c.Text == "显示悬浮条").Checked = false;
+                Ui.All(dialog).OfType<Button>().Single(b => b.Text == "退出登录").PerformClick();
+            }
+            catch (Exception ex) { failure = ex; dialog.Close(); }
+        });
+        try
+        {
+            Ui.ClickLabel(Ui.All(Bar).OfType<Label>().Single(l => l.Text == "\uE713"));
+            if (failure != null) throw failure;
+            Assert.Equal("Photoshop 2099", listed);
+            Assert.Equal(ps, SettingsForm.ReadPsPath());
+            Assert.True(Ui.Pump(() => File.Exists(Path.Combine(ps, "ran.txt"))));
+            Assert.False(Bar.Visible);
+            Assert.Equal(new Uri(Program.AppUrl + "logout"), Web.Source);
+        }
+        finally { Environment.CurrentDirectory = old; _main.SetBarVisible(true); }
+    }
+
     [Theory]
     [InlineData(null, HttpStatusCode.OK, null)]
     [InlineData("{\"port\": 1}", HttpStatusCode.OK, null)]
