@@ -13,7 +13,7 @@ ps.SetValue("DisplayName", "Adobe Photoshop 2026");
 ps.SetValue("InstallLocation", "'"$ps"'");
 ps.Close();
 var wv = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "EdgeWebView", "Application", "120.0.0.0");
-System.IO.Directory.CreateDirectory(wv);
+System.IO.Directory.CreateDirectory(wv).Refresh();
 System.IO.File.WriteAllText(System.IO.Path.Combine(wv, "msedgewebview2.exe"), "WebView2 runtime stand-in\n");
 print("windows-env: done");
 '

@@ -202,7 +202,8 @@ internal sealed class MainForm : Form
         _exiting = true;
         _tray.Visible = false;
         _tray.Dispose();
-        Close();
+        // 设置对话框里的「退出桌面版」在模态循环里调用，所以结束整个程序的消息循环，而不只是关主窗口。
+        Application.Exit();
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)
