@@ -72,8 +72,11 @@ public class DesktopTests : IDisposable
         PostFromPage("account|1|10086|旗舰版|88|1");
         Assert.Equal("UID：10086", Ui.Field<Label>(Bar, "_uid").Text);
         Assert.Equal("旗舰", Ui.Field<Label>(Bar, "_level").Text);
+        Label credit = Ui.All(Bar).OfType<Label>().Single(l => l.Text == "积分 88");
+        Assert.True(credit.Visible);
         PostFromPage("account|0");
         Assert.Equal("未登录", Ui.Field<Label>(Bar, "_uid").Text);
+        Assert.False(credit.Visible);
     }
 
     [Fact]

@@ -221,6 +221,7 @@ internal sealed class TitleBarForm : Form
             TextAlign = ContentAlignment.MiddleCenter,
             BackColor = Color.Transparent
         };
+        helpBox.Controls.Add(_credit);
         _credit.Visible = false;
 
         _level = new Label
