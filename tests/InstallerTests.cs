@@ -40,7 +40,7 @@ public class InstallerTests
         Assert.True(Check("HasWebView2"));
     }
 
-    // 本机上 C:\... 是相对名字，所以在空目录里装。
+    // 本机上 Program Files 和 Common Files 是空路径，装出的都是相对名字，所以在空目录里装。
     [Fact]
     public void InstallFromPayloadThenUninstallRemovesIt()
     {
@@ -58,15 +58,16 @@ public class InstallerTests
                 action.PerformClick();
                 Assert.False(form.Visible);
             }
-            string[] extensions = { @"C:\Program Files\Common Files\Adobe\CEP\extensions\com.evderex.ps", @"C:\Program Files (x86)\Common Files\Adobe\CEP\extensions\com.evderex.ps" };
+            string[] extensions = { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"Adobe\CEP\extensions\com.evderex.ps"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86), @"Adobe\CEP\extensions\com.evderex.ps") };
             foreach (string ext in extensions) Assert.True(File.Exists(Path.Combine(ext, "index.html")));
-            string desktop = @"C:\Program Files\EvderexAI\Desktop", launcher = Path.Combine(@"C:\Program Files\EvderexAI", "花色宝AI启动器.exe");
+            string programs = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string desktop = Path.Combine(programs, @"EvderexAI\Desktop"), launcher = Path.Combine(programs, "EvderexAI", "花色宝AI启动器.exe");
             Assert.True(File.Exists(Path.Combine(desktop, "EvderexDesktop.exe")));
             Assert.True(File.Exists(launcher));
             for (int ver = 6; ver <= 16; ver++)
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Adobe\CSXS." + ver)) Assert.Equal("1", k.GetValue("PlayerDebugMode"));
             using (RegistryKey k = Registry.LocalMachine.OpenSubKey(Entry))
-                Assert.Equal("\"" + Path.Combine(@"C:\Program Files\EvderexAI", "EvderexAI_Uninstall.exe") + "\" --uninstall", k.GetValue("UninstallString"));
+                Assert.Equal("\"" + Path.Combine(programs, "EvderexAI", "EvderexAI_Uninstall.exe") + "\" --uninstall", k.GetValue("UninstallString"));
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Run)) k.SetValue("EvderexAI", "launcher");
 
             InstallerForm.Uninstall();

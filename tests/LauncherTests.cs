@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -62,6 +63,10 @@ public class LauncherTests
         window.Close();
         Assert.False(window.Visible);
         Assert.False(window.IsDisposed);
+        // 注销或关机时的关闭不能被拦下。
+        FormClosingEventArgs logoff = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { logoff });
+        Assert.False(logoff.Cancel);
         Ui.Click(Tray(app), "显示 / 隐藏 启动器");
         Assert.True(window.Visible);
         Ui.Click(Tray(app), "显示 / 隐藏 启动器");

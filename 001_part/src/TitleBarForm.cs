@@ -327,10 +327,12 @@ internal sealed class TitleBarForm : Form
     {
         // 嵌入模式下：确保标题栏在 WebView2 上层
         if (!TopLevel) { BringToFront(); return; }
-        // In top-level mode any exception from SendToBack is ignored, so the caller keeps going.
+        // In top-level mode the bar goes back to the top of the topmost windows (HWND_TOPMOST, with
+        // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE, so MainForm keeps the focus). Any exception
+        // from SetWindowPos is ignored, so the caller keeps going.
         try
         {
-            SendToBack();
+            SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x13);
         }
         catch
         {

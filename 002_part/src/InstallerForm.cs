@@ -35,12 +35,11 @@ internal sealed class InstallerForm : Form {
     }
 
     private static bool HasNet462() {
-        try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full")) { object v = k == null ? null : k.GetValue("Release"); return v != null && Convert.ToInt32(v) >= 394254; } } catch { return false; }
+        try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full")) { object v = k == null ? null : k.GetValue("Release"); return v != null && Convert.ToInt32(v) >= 528040; } } catch { return false; }
     }
 
     private void EnsureNet48(string temp) {
-        // The presence check uses the 4.6.2 threshold, but when it fails the 4.8 installer is what
-        // runs.
+        // The presence check uses the 4.8 threshold (Release 528040), the runtime the app needs.
         if (HasNet462()) return;
         string web = Path.Combine(temp, "desktop", "bin", "ndp48-web.exe");
         string full = Path.Combine(temp, "desktop", "bin", "NDP48-x86-x64-AllOS-ENU.exe");
@@ -109,7 +108,7 @@ internal sealed class InstallerForm : Form {
         // Free space is bytes divided by 1048576 to get MB, and stays 0 when the drive query
         // fails.
         return "系统：" + v + (Environment.Is64BitOperatingSystem ? " 64位" : " 32位")
-            + "\n.NET 4.6.2+：" + (HasNet462() ? "已安装" : "缺失")
+            + "\n.NET 4.8：" + (HasNet462() ? "已安装" : "缺失")
             + "\nWebView2：" + (HasWebView2() ? "已安装" : "缺失")
             + "\n系统盘剩余：" + freeMb + " MB";
     }
@@ -156,10 +155,11 @@ internal sealed class InstallerForm : Form {
             SetStatus("正在检查 .NET Framework 4.8…", 16); EnsureNet48(temp);
             SetStatus("正在检查 WebView2 运行库…", 18); EnsureWebView2(temp);
             SetStatus("正在复制插件…", 30);
-            // Both Program Files trees receive the same copy, using fixed C: paths.
-            CopyDir(plugin, @"C:\Program Files\Common Files\Adobe\CEP\extensions\com.evderex.ps");
-            CopyDir(plugin, @"C:\Program Files (x86)\Common Files\Adobe\CEP\extensions\com.evderex.ps");
-            if (Directory.Exists(bridge)) { CopyDir(bridge, @"C:\Program Files\Common Files\Adobe\CEP\extensions\com.evderex.bridge"); CopyDir(bridge, @"C:\Program Files (x86)\Common Files\Adobe\CEP\extensions\com.evderex.bridge"); }
+            // Both Common Files trees receive the same copy, wherever Windows puts them.
+            string cep = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"Adobe\CEP\extensions\"), cep86 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86), @"Adobe\CEP\extensions\");
+            CopyDir(plugin, cep + "com.evderex.ps");
+            CopyDir(plugin, cep86 + "com.evderex.ps");
+            if (Directory.Exists(bridge)) { CopyDir(bridge, cep + "com.evderex.bridge"); CopyDir(bridge, cep86 + "com.evderex.bridge"); }
             // The per-user copy is removed, and any failure to delete it is ignored.
             SetStatus("正在清理旧版本…", 48); TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Adobe\CEP\extensions\com.evderex.ps"));
             SetStatus("正在开启 CEP 调试模式…", 64);
@@ -168,10 +168,10 @@ internal sealed class InstallerForm : Form {
             // the string "1", not a DWORD.
             foreach (int ver in new int[] { 6,7,8,9,10,11,12,13,14,15,16 }) using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Adobe\CSXS." + ver)) if (k != null) k.SetValue("PlayerDebugMode", "1", RegistryValueKind.String);
             SetStatus("正在安装桌面端…", 76);
-            string installDir = @"C:\Program Files\EvderexAI\Desktop";
+            string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"EvderexAI\Desktop");
             CopyDir(desktop, installDir);
             SetStatus("正在安装托盘启动器…", 88);
-            string launcherDir = @"C:\Program Files\EvderexAI";
+            string launcherDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "EvderexAI");
             Directory.CreateDirectory(launcherDir);
             if (File.Exists(launcher)) File.Copy(launcher, Path.Combine(launcherDir, "花色宝AI启动器.exe"), true);
             string target = Path.Combine(installDir, "EvderexDesktop.exe");
@@ -209,11 +209,11 @@ internal sealed class InstallerForm : Form {
         foreach (string name in new string[] { "EvderexDesktop", "花色宝AI启动器" })
             foreach (Process p in Process.GetProcessesByName(name)) { try { p.Kill(); p.WaitForExit(2000); } catch {} }
         foreach (string ext in new string[] { "com.evderex.ps", "com.evderex.bridge" }) {
-            TryDelete(@"C:\Program Files\Common Files\Adobe\CEP\extensions\" + ext);
-            TryDelete(@"C:\Program Files (x86)\Common Files\Adobe\CEP\extensions\" + ext);
+            TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"Adobe\CEP\extensions\" + ext));
+            TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86), @"Adobe\CEP\extensions\" + ext));
         }
-        TryDelete(@"C:\Program Files\EvderexAI\Desktop");
-        try { File.Delete(Path.Combine(@"C:\Program Files\EvderexAI", "花色宝AI启动器.exe")); } catch {}
+        TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"EvderexAI\Desktop"));
+        try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "EvderexAI", "花色宝AI启动器.exe")); } catch {}
         try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "PS插件花色宝AI桌面版.lnk")); } catch {}
         TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu), "Programs", "花色宝AI"));
         Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\EvderexAI Desktop", false);
@@ -226,7 +226,7 @@ internal sealed class InstallerForm : Form {
     private void Finish() {
         if (_run.Checked) {
             try {
-                string path = @"C:\Program Files\EvderexAI\Desktop\EvderexDesktop.exe";
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"EvderexAI\Desktop\EvderexDesktop.exe");
                 if (File.Exists(path)) {
                     ProcessStartInfo si = new ProcessStartInfo(path);
                     si.WorkingDirectory = Path.GetDirectoryName(path);

@@ -314,10 +314,12 @@ internal sealed class LauncherForm : Form
 
     /// <summary>
     /// Closing from the title bar only hides the window, so it can be shown again from the tray.
-    /// Shutdown goes through TrayApp.Quit, which disposes the form instead of closing it.
+    /// Any other close (Windows logoff or shutdown, Application.Exit) goes ahead; TrayApp.Quit
+    /// disposes the form instead of closing it.
     /// </summary>
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
+        if (e.CloseReason != CloseReason.UserClosing) { base.OnFormClosing(e); return; }
         e.Cancel = true;
         this.Hide();
     }
