@@ -33,10 +33,10 @@ public class InstallerTests
     public void PresenceChecksAnswerFromRegistryAndRuntimeFolders()
     {
         Prerequisites(false);
-        Assert.False(Check("HasNet462"));
+        Assert.False(Check("HasNet48"));
         Assert.False(Check("HasWebView2"));
         Prerequisites(true);
-        Assert.True(Check("HasNet462"));
+        Assert.True(Check("HasNet48"));
         Assert.True(Check("HasWebView2"));
     }
 

@@ -34,13 +34,13 @@ internal sealed class InstallerForm : Form {
         Controls.Add(title); Controls.Add(sub); Controls.Add(_status); Controls.Add(_bar); Controls.Add(_run); Controls.Add(_action);
     }
 
-    private static bool HasNet462() {
+    private static bool HasNet48() {
         try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full")) { object v = k == null ? null : k.GetValue("Release"); return v != null && Convert.ToInt32(v) >= 528040; } } catch { return false; }
     }
 
     private void EnsureNet48(string temp) {
         // The presence check uses the 4.8 threshold (Release 528040), the runtime the app needs.
-        if (HasNet462()) return;
+        if (HasNet48()) return;
         string web = Path.Combine(temp, "desktop", "bin", "ndp48-web.exe");
         string full = Path.Combine(temp, "desktop", "bin", "NDP48-x86-x64-AllOS-ENU.exe");
         // The full offline installer is preferred. The web installer is used only when the full
@@ -108,7 +108,7 @@ internal sealed class InstallerForm : Form {
         // Free space is bytes divided by 1048576 to get MB, and stays 0 when the drive query
         // fails.
         return "系统：" + v + (Environment.Is64BitOperatingSystem ? " 64位" : " 32位")
-            + "\n.NET 4.8：" + (HasNet462() ? "已安装" : "缺失")
+            + "\n.NET 4.8：" + (HasNet48() ? "已安装" : "缺失")
             + "\nWebView2：" + (HasWebView2() ? "已安装" : "缺失")
             + "\n系统盘剩余：" + freeMb + " MB";
     }
@@ -116,13 +116,13 @@ internal sealed class InstallerForm : Form {
     private bool TryRepairPrerequisites(string temp) {
         bool changed = false;
         try {
-            if (!HasNet462()) { SetStatus("检测到缺少 .NET，正在自动补齐…", 16); EnsureNet48(temp); changed = true; }
+            if (!HasNet48()) { SetStatus("检测到缺少 .NET，正在自动补齐…", 16); EnsureNet48(temp); changed = true; }
             if (!HasWebView2()) { SetStatus("检测到缺少 WebView2，正在自动补齐…", 20); EnsureWebView2(temp); changed = true; }
         } catch { return false; }
         // This is true only when something was actually missing, was installed, and both checks
         // now pass. A failure unrelated to prerequisites therefore falls through to the error
         // message instead of looping.
-        return changed && HasNet462() && HasWebView2();
+        return changed && HasNet48() && HasWebView2();
     }
 
     private void Install() {
