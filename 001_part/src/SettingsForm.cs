@@ -141,8 +141,8 @@ internal sealed class SettingsForm : Form
         Controls.Add(wmToggle);
         Button credit = SettingsButton("积分 / 会员套餐", 24, 436, 300); credit.Click += delegate { Close(); _main.OpenCredit(); }; Controls.Add(credit);
 
-        Button close2 = SettingsButton("关闭", 24, 520, 150); close2.Click += delegate { Close(); };
-        Controls.Add(close2);
+        Button bottomClose = SettingsButton("关闭", 24, 520, 150); bottomClose.Click += delegate { Close(); };
+        Controls.Add(bottomClose);
         Button exit = SettingsButton("退出桌面版", 180, 520, 150);
         exit.Click += delegate { Close(); _main.ExitApp(); };
         Controls.Add(exit);
