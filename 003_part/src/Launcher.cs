@@ -144,8 +144,7 @@ internal sealed class TrayApp : ApplicationContext
         try
         {
             if (!File.Exists(_iniPath)) return;
-            string[] lines = File.ReadAllLines(_iniPath, Encoding.UTF8);
-            foreach (string l in lines)
+            foreach (string l in File.ReadAllLines(_iniPath, Encoding.UTF8))
             {
                 // Each line is split at its first '=', so a path value may itself contain '='.
                 // Lines with no '=' or an empty key are skipped.
